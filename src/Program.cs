@@ -11,7 +11,7 @@ static class Program
         var form = new Form { Text = "AlbeVel" };
         var view = new VideoView { Dock = DockStyle.Fill, Visible = false };
         form.Controls.Add(view);
-        var player = new VlcPlayer(view, form, (kind, json) => Console.WriteLine($"{kind} {json}"));
+        var player = new VlcPlayer(view, form, Emit);
         player.ActiveChanged += () => view.Visible = player.Active;
         form.FormClosed += (_, _) => player.Dispose();
         form.Load += (_, _) => new Thread(() =>
@@ -22,6 +22,8 @@ static class Program
         }) { IsBackground = true }.Start();
         Application.Run(form);
     }
+
+    private static void Emit(string kind, string json) => Console.WriteLine($"{kind} {json}");
 
     private static void Run(VlcPlayer p, string line)
     {
@@ -34,8 +36,8 @@ static class Program
             case "seek": p.Seek(long.Parse(a[1])); break;
             case "track": p.SelectTrack(a[1], int.Parse(a[2])); break;
             case "stop": p.Stop(); break;
-            case "state": Console.WriteLine("state " + p.StateJson()); break;
-            case "tracks": Console.WriteLine("tracks " + p.TracksJson()); break;
+            case "state": Emit("state", p.StateJson()); break;
+            case "tracks": Emit("tracks", p.TracksJson()); break;
         }
     }
 }
