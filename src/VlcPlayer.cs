@@ -84,17 +84,18 @@ sealed class VlcPlayer : IDisposable
 
     public void Play(string url, long startMs)
     {
-        // Bump before anything else so events still queued from the previous clip are discarded.
+        var uri = new Uri(url);   // url inválida falha antes de marcar ativo
+        // Bump before touching the player so events still queued from the previous clip are discarded.
         session++;
         SetActive(true);
         state = "buffering";
-        using var media = new Media(vlc, new Uri(url));
+        using var media = new Media(vlc, uri);
         media.AddOption(":network-caching=2000");
         media.AddOption(":http-reconnect");
         // Start time is given in seconds with up to three decimals, e.g. 90500 ms gives "90.5".
         // The replace keeps a comma-decimal culture from breaking the option.
         if (startMs > 0) media.AddOption($":start-time={startMs / 1000.0:0.###}".Replace(',', '.'));
-        mp.Play(media);
+        lock (mp) mp.Play(media);
         SendState();
     }
 
@@ -108,9 +109,10 @@ sealed class VlcPlayer : IDisposable
         session++;
         SetActive(false);
         state = "idle";
-        // Stops on the thread pool so the UI thread never waits on LibVLC. The session was already
-        // bumped, so late events from this clip are ignored.
-        ThreadPool.QueueUserWorkItem(_ => { try { mp.Stop(); } catch { } });
+        // Stops on the thread pool so Stop never waits on LibVLC. The session was already bumped, so
+        // late events from this clip are ignored; a later Play skips this stop or waits for it.
+        var my = session;
+        ThreadPool.QueueUserWorkItem(_ => { lock (mp) if (my == session) try { mp.Stop(); } catch { } });
     }
 
     private void SetActive(bool on)

@@ -117,6 +117,8 @@ public sealed class PlayerTests : IDisposable
         Assert.Equal(0, t.GetProperty("audio").GetArrayLength() + t.GetProperty("text").GetArrayLength());
         Send($"play {Clip}");
         Wait("state", Is("playing"));
+        Send("stop"); Send($"play {Clip}");   // o stop adiado não para o clipe novo
+        Wait("state", j => Is("playing")(j) && Pos(j) > 0);
         Send("stop"); Send("state");
         Wait("state", Is("idle"));
         Assert.False(lines.TryTake(out var late, 1500), late);
